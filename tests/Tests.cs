@@ -50,20 +50,36 @@ namespace Tests
             Assert.Null(res.html);
         }
 
+        // Runs the built StatOnline in dir, with its network off (unshare -n) unless network is set.
+        static string RunProgram(string dir, string input, bool network = true)
+        {
+            string path = Path.ChangeExtension(typeof(nsInfo).Assembly.Location, null);
+            var start = new ProcessStartInfo(network ? path : "unshare", network ? "" : "-n " + path) {
+                WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true
+            };
+            using (var program = Process.Start(start)) {
+                program.StandardInput.Write(input);
+                program.StandardInput.Close();
+                string output = program.StandardOutput.ReadToEnd();
+                program.WaitForExit();
+                return output;
+            }
+        }
+
         [Fact]
         public void ProgramWritesDomainsOfZoneAndNameServer()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
-            var start = new ProcessStartInfo(Path.ChangeExtension(typeof(nsInfo).Assembly.Location, null)) {
-                WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true
-            };
-            using (var program = Process.Start(start)) {
-                program.StandardInput.Write(".RU\n NS1.Jino.RU \n");
-                program.StandardInput.Close();
-                program.StandardOutput.ReadToEnd();
-                program.WaitForExit();
-            }
+            RunProgram(dir, ".RU\n NS1.Jino.RU \n");
             Assert.Equal(new[] { "jino-one.ru", "jino-two.ru" }, File.ReadAllLines(Path.Combine(dir, "domain.txt")));
+        }
+
+        [Fact]
+        public void ProgramSaysErrorWhenTheCountCantBeRead()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            Assert.EndsWith("Error ;(\n", RunProgram(dir, ".ru\nns1.jino.ru\n", false));
+            Assert.False(File.Exists(Path.Combine(dir, "domain.txt")));
         }
 
         [Fact]

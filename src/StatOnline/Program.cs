@@ -12,6 +12,7 @@ namespace StatOnline
     class Program
     {
         private static List<string> list = new List<string>();
+        private static object listLock = new object();
         static void Main(string[] args)
         {
             Console.Write("Укажите доменную зону (.ru, .рф, .su): ");
@@ -20,12 +21,18 @@ namespace StatOnline
             string ns = Console.ReadLine().ToLower().Trim();
             Console.WriteLine("Получаем список доменов");
             string page = new BrowserTOR().get("https://statonline.ru/domains?tld=" + zona + "&dns=" + ns + "&sort_field=paid_till&page=1&order=DESC&rows_per_page=200", Encoding.Default, "statonline.ru").html;
-            Int32 count = Int32.Parse(new Regex("<div +class=\"left_side\">Позиций: ([0-9]+)</div>").Match(page).Groups[1].Value);
-            ThreadStart start = null;
+            Match match = new Regex("<div +class=\"left_side\">Позиций: ([0-9]+)</div>").Match(page ?? "");
+            if (!match.Success) {
+                Console.WriteLine("Error ;(");
+                return;
+            }
+            Int32 count = Int32.Parse(match.Groups[1].Value);
+            ParameterizedThreadStart start = null;
             for (int x = 1; x <= (count + 199) / 200; x++) {
                 if (start == null)
-                    start = delegate () { CountTheard++; Parse(zona, ns, x); CountTheard--; };
-                new Thread(start).Start();
+                    start = delegate (object numPage) { Parse(zona, ns, (int)numPage); Interlocked.Decrement(ref CountTheard); };
+                Interlocked.Increment(ref CountTheard);
+                new Thread(start).Start(x);
                 while (true) {
                     if (CountTheard < 4)
                         break;
@@ -35,9 +42,11 @@ namespace StatOnline
                 if (x % 50 == 0) {
                     while (true) {
                         try {
-                            string[] temp = list.ToArray();
-                            list = new List<string>();
-                            File.AppendAllLines("domain.txt", temp);
+                            lock (listLock) {
+                                string[] temp = list.ToArray();
+                                File.AppendAllLines("domain.txt", temp);
+                                list = new List<string>();
+                            }
                         }
                         catch {
                             Thread.Sleep(150);
@@ -49,7 +58,8 @@ namespace StatOnline
             }
 
             WaitPotok(3);
-            File.AppendAllLines("domain.txt", list);
+            lock (listLock)
+                File.AppendAllLines("domain.txt", list);
         }
         private static Int32 CountTheard = 0;
         static List<nsInfo> GetNS(string zona, string domain) {
@@ -72,7 +82,7 @@ namespace StatOnline
             if (result == null || result.html == null) {
                 while (true) {
                     try {
-                        File.AppendAllText("error", "page: " + page);
+                        File.AppendAllText("error", "page: " + page + Environment.NewLine);
                     }
                     catch {
                         Thread.Sleep(150);
@@ -86,7 +96,8 @@ namespace StatOnline
             foreach (Match match in new Regex("<a +href=\"/whois\\?tld\\=[^\"]+\"[ \t\r\n]+title=\"Посмотреть WHOIS этого домена\"[^\\>]+\\>([^\\<]+)</a>").Matches(result.html)) {
                 string temp = Regex.Replace(match.Groups[1].Value.ToLower(), "[^\\w0-9\\.\\-]", "");
                 Console.WriteLine(page+"| " + temp);
-                list.Add(temp);
+                lock (listLock)
+                    list.Add(temp);
             }
 
 

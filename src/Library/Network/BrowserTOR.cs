@@ -22,7 +22,7 @@ namespace Library.Network
                 http.ConnectTimeout = 30 * 1000;
 
                 if (UsingTor) {
-                    if (CountGet++ % 40 == 0) {
+                    if ((System.Threading.Interlocked.Increment(ref CountGet) - 1) % 40 == 0) {
                         RefreshTor(DateTime.Now);
                     }
 
