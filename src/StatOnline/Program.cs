@@ -27,10 +27,8 @@ namespace StatOnline
                 return;
             }
             Int32 count = Int32.Parse(match.Groups[1].Value);
-            ParameterizedThreadStart start = null;
+            ParameterizedThreadStart start = delegate (object numPage) { Parse(zona, ns, (int)numPage); Interlocked.Decrement(ref CountTheard); };
             for (int x = 1; x <= (count + 199) / 200; x++) {
-                if (start == null)
-                    start = delegate (object numPage) { Parse(zona, ns, (int)numPage); Interlocked.Decrement(ref CountTheard); };
                 Interlocked.Increment(ref CountTheard);
                 new Thread(start).Start(x);
                 while (true) {
