@@ -27,12 +27,12 @@ namespace StatOnline
                 return;
             }
             Int32 count = Int32.Parse(match.Groups[1].Value);
-            ParameterizedThreadStart start = delegate (object numPage) { Parse(zona, ns, (int)numPage); Interlocked.Decrement(ref CountTheard); };
+            ParameterizedThreadStart start = delegate (object numPage) { Parse(zona, ns, (int)numPage); Interlocked.Decrement(ref CountThread); };
             for (int x = 1; x <= (count + 199) / 200; x++) {
-                Interlocked.Increment(ref CountTheard);
+                Interlocked.Increment(ref CountThread);
                 new Thread(start).Start(x);
                 while (true) {
-                    if (CountTheard < 4)
+                    if (CountThread < 4)
                         break;
                     Thread.Sleep(150);
                 }
@@ -59,7 +59,7 @@ namespace StatOnline
             lock (listLock)
                 File.AppendAllLines("domain.txt", list);
         }
-        private static Int32 CountTheard = 0;
+        private static Int32 CountThread = 0;
         static List<nsInfo> GetNS(string zona, string domain) {
             var br = new BrowserTOR();
             var result =br.get("https://statonline.ru/dns?order=DESC&rows_per_page=4&sort_field=domains_count&tld=" + zona + "&search=" + domain, Encoding.Default, "statonline.ru", true);
@@ -102,7 +102,7 @@ namespace StatOnline
         }
         static void WaitPotok(int min = 3) {
             DateTime start = DateTime.Now;
-            while (CountTheard != 0) {
+            while (CountThread != 0) {
                 if ((DateTime.Now - start).TotalMinutes > min)
                     break;
                 Thread.Sleep(300);

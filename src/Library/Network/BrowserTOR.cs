@@ -59,7 +59,7 @@ namespace Library.Network
         public void RefreshTor(DateTime time) {
             if (countConnection < 10 && (time - LastTime).Seconds < 30) {
                 try {
-                    bool succes = false;
+                    bool success = false;
 
                     System.Net.Sockets.Socket socket = null;
                     try {
@@ -72,7 +72,7 @@ namespace Library.Network
                         socket.Send(System.Text.Encoding.ASCII.GetBytes("SETEVENTS SIGNAL\r\n"));
                         socket.Send(System.Text.Encoding.ASCII.GetBytes("SIGNAL NEWNYM\r\n"));
                         if (GetDataReceive(socket).Contains("250")) {
-                            succes = true;
+                            success = true;
                         }
                     }
 
@@ -80,7 +80,7 @@ namespace Library.Network
                     socket.Close();
                     socket.Dispose();
                     socket = null;
-                    if (!succes) {
+                    if (!success) {
                         countConnection++;
                         RefreshTor(LastTime);
                     }
